@@ -27,7 +27,7 @@ namespace SquadLink {
                     }
                     if (!primary) {
                         Process current = Process.GetCurrentProcess();
-                        string[] names = new string[] { "SquadLink", "HochuChat" };
+                        string[] names = new string[] { "IxdaTor", "SquadLink", "HochuChat" };
                         foreach (string candidate in names) {
                             foreach (Process p in Process.GetProcessesByName(candidate)) {
                                 try {
