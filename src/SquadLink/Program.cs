@@ -43,19 +43,18 @@ namespace SquadLink {
                         return;
                     }
                     try {
-                        WaitOrTimerCallback onActivate = null;
                         using (MainWindow window = new MainWindow(args)) {
                             // Create the handle before the wait callback can BeginInvoke onto this form.
                             IntPtr _ = window.Handle;
                             RegisteredWaitHandle wait = ThreadPool.RegisterWaitForSingleObject(
                                 activate,
-                                onActivate ?? (onActivate = delegate(object state, bool timedOut) {
+                                delegate(object state, bool timedOut) {
                                     try {
                                         window.BeginInvoke(new Action(window.Restore));
                                     } catch (InvalidOperationException) {
                                         // Invoke before Handle exists / after Dispose; drop the wake-up
                                     }
-                                }),
+                                },
                                 null, Timeout.Infinite, false);
                             try {
                                 Application.Run(window);
