@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -49,8 +50,8 @@ namespace SquadLink
                 case "Mouse4": return VK_XBUTTON1;
                 case "Mouse5": return VK_XBUTTON2;
             }
-            if (System.Text.RegularExpressions.Regex.IsMatch(code ?? "", "^F([1-9]|1[0-2])$")) return 0x70 + int.Parse(code.Substring(1)) - 1;
-            if (System.Text.RegularExpressions.Regex.IsMatch(code ?? "", "^Key[A-Z]$")) return code[3];
+            if (Regex.IsMatch(code ?? "", "^F([1-9]|1[0-2])$")) return 0x70 + int.Parse(code.Substring(1)) - 1;
+            if (Regex.IsMatch(code ?? "", "^Key[A-Z]$")) return code[3];
             return 0;
         }
         public MainWindow(string[] args)
@@ -61,7 +62,7 @@ namespace SquadLink
             BackColor = Color.FromArgb(17, 20, 26);
             Icon = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxdaTor.ico")) ? new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxdaTor.ico")) : SystemIcons.Application;
             profile = "default";
-            foreach (string argument in args) if (argument.StartsWith("--profile=")) { string value = argument.Substring(10); if (System.Text.RegularExpressions.Regex.IsMatch(value, "^[a-zA-Z0-9_-]{1,32}$")) profile = value; }
+            foreach (string argument in args) if (argument.StartsWith("--profile=")) { string value = argument.Substring(10); if (Regex.IsMatch(value, "^[a-zA-Z0-9_-]{1,32}$")) profile = value; }
             view.Dock = DockStyle.Fill; view.BackColor = BackColor; Controls.Add(view);
             view.SizeChanged += delegate { if (controller != null) controller.Bounds = view.ClientRectangle; };
             view.Enter += delegate { if (controller != null) controller.MoveFocus(CoreWebView2MoveFocusReason.Programmatic); };
@@ -85,14 +86,11 @@ namespace SquadLink
                     int darkMode = 1;
                     DwmSetWindowAttribute(Handle, 20, ref darkMode, 4);
                     RegisterHotKey(Handle, 1, 0x4006, 'M');
-                    Microsoft.Web.WebView2.Core.CoreWebView2Controller controller = null;
                     string folder = await Task.Run(delegate { return ProfileStore.Resolve(AppDomain.CurrentDomain.BaseDirectory, profile); });
                     var options = new CoreWebView2EnvironmentOptions("--disable-background-networking --disable-component-update --disable-domain-reliability --disable-sync --no-first-run --autoplay-policy=no-user-gesture-required --disable-features=WebRtcHideLocalIpsWithMdns");
                     var environment = await CoreWebView2Environment.CreateAsync(null, folder, options);
                     if (closing) return;
-                    var creatingController = environment.CreateCoreWebView2ControllerAsync(view.Handle);
-                    await creatingController;
-                    controller = creatingController.Result;
+                    CoreWebView2Controller controller = await environment.CreateCoreWebView2ControllerAsync(view.Handle);
                     if (closing) { controller.Close(); return; }
                     this.controller = controller;
                     this.controller.BoundsMode = CoreWebView2BoundsMode.UseRawPixels;
@@ -168,7 +166,7 @@ namespace SquadLink
                                 string device = Convert.ToString(message["device"]);
                                 if (device == "mic" || device == "camera") {
                                     bool allowed = device == "mic" ? micAllowed : cameraAllowed;
-                                    if (!allowed) { if (device == "mic" || device == "camera") { string text = device == "mic" ? "Разрешить доступ к устройствам звука? Программа запомнит разрешение в вашем профиле Windows. Отозвать его можно в настройках. Это позволит показать названия микрофонов и наушников. Захват начинается только при включении или проверке микрофона; передача — только при включении в комнате." : "Разрешить доступ к камерам? Программа запомнит разрешение в вашем профиле Windows. Отозвать его можно в настройках. Это позволит показать их названия. Захват и передача видео начинаются только при включении камеры в комнате."; allowed = MessageBox.Show(this, text, "Доступ к устройствам", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; if (device == "mic") micAllowed = allowed; else cameraAllowed = allowed; } }
+                                    if (!allowed) { string text = device == "mic" ? "Разрешить доступ к устройствам звука? Программа запомнит разрешение в вашем профиле Windows. Отозвать его можно в настройках. Это позволит показать названия микрофонов и наушников. Захват начинается только при включении или проверке микрофона; передача — только при включении в комнате." : "Разрешить доступ к камерам? Программа запомнит разрешение в вашем профиле Windows. Отозвать его можно в настройках. Это позволит показать их названия. Захват и передача видео начинаются только при включении камеры в комнате."; allowed = MessageBox.Show(this, text, "Доступ к устройствам", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; if (device == "mic") micAllowed = allowed; else cameraAllowed = allowed; }
                                     await core.Profile.SetPermissionStateAsync(device == "mic" ? CoreWebView2PermissionKind.Microphone : CoreWebView2PermissionKind.Camera, Origin, allowed ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny);
                                     Send("permission", new { id = Convert.ToString(message["id"]), mic = allowed });
                                 }
