@@ -24,7 +24,7 @@ namespace SquadLink
         private readonly string profile;
         private bool micAllowed;
         private bool cameraAllowed;
-        private bool ptt;
+        private bool pttMode;
         private bool held;
         private bool closing;
         private bool updateBusy;
@@ -74,7 +74,7 @@ namespace SquadLink
             tray.DoubleClick += delegate { Restore(); };
             Resize += delegate { if (WindowState == FormWindowState.Minimized) { tray.Visible = true; Hide(); } };
             keyTimer.Interval = 25;
-            keyTimer.Tick += delegate { bool pressed = (GetAsyncKeyState(pttKey) & 0x8000) != 0; if (ptt && pressed != held) { held = pressed; Send("ptt", pressed); } };
+            keyTimer.Tick += delegate { bool pressed = (GetAsyncKeyState(pttKey) & 0x8000) != 0; if (pttMode && pressed != held) { held = pressed; Send("ptt", pressed); } };
             Shown += async delegate
             {
                 try
@@ -123,11 +123,11 @@ namespace SquadLink
                             var message = json.Deserialize<Dictionary<string, object>>(eventArgs.WebMessageAsJson);
                             string type = message.ContainsKey("type") ? Convert.ToString(message["type"]) : "";
                             if (type == "ptt-key") { int key = PttKey(Convert.ToString(message["code"])); if (key != 0) { pttKey = key; held = false; Send("ptt", false); } }
-                            if (type == "ptt-mode") { ptt = Convert.ToBoolean(message["value"]); held = false; if (ptt) keyTimer.Start(); else keyTimer.Stop(); }
+                            if (type == "ptt-mode") { pttMode = Convert.ToBoolean(message["value"]); held = false; if (pttMode) keyTimer.Start(); else keyTimer.Stop(); }
                             if (type == "clipboard") { string text = Convert.ToString(message["value"]); if (text.Length <= 65536) Clipboard.SetText(text); }
                             if (type == "room-owner-key") {
                                 string creator = "", manager = "";
-                                try { string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "squadlink-firstvds", "owner-bootstrap.json"); if (File.Exists(p)) { var d = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(p)); if (d.ContainsKey("creatorKey")) creator = Convert.ToString(d["creatorKey"]); if (d.ContainsKey("managerKey")) manager = Convert.ToString(d["managerKey"]); } } catch { }
+                                try { string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "squadlink-firstvds", "owner-bootstrap.json"); if (File.Exists(path)) { var keys = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)); if (keys.ContainsKey("creatorKey")) creator = Convert.ToString(keys["creatorKey"]); if (keys.ContainsKey("managerKey")) manager = Convert.ToString(keys["managerKey"]); } } catch { }
                                 Send("room-owner-key", new { id = Convert.ToString(message["id"]), creator, manager });
                             }
                             if (type == "update-check" || type == "update-install")
