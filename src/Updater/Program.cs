@@ -185,7 +185,7 @@ namespace SquadLink {
         foreach (string n in entries) { string live = Destination(app, n); if (!File.Exists(live)) continue; string saved = Destination(backup, n); Directory.CreateDirectory(Path.GetDirectoryName(saved)); File.Copy(live, saved); original.Add(n); }
         foreach (string n in entries) { changed.Add(n); string target = Destination(app, n); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(Destination(stage, n), target, true); }
         mutex.ReleaseMutex(); locked = false; mutex.Dispose(); mutex = null;
-        var start = new ProcessStartInfo(exe, extra) { WorkingDirectory = app, UseShellExecute = false }; Process.Start(start);
+        Process.Start(new ProcessStartInfo(exe, extra) { WorkingDirectory = app, UseShellExecute = false });
       } catch (Exception ex) {
         bool restored = true;
         if (app != null && backup != null) foreach (string n in changed) try {
@@ -196,7 +196,7 @@ namespace SquadLink {
         if (locked) { mutex.ReleaseMutex(); locked = false; }
         if (mutex != null) { mutex.Dispose(); mutex = null; }
         MessageBox.Show("Не удалось установить обновление. " + (restored ? "Прежняя версия сохранена. " : "Резервные файлы: " + backup + ". ") + ex.Message, "Говорун!Мессенджер", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        if (restored && started && exe != null && File.Exists(exe)) try { var start = new ProcessStartInfo(exe, extra) { UseShellExecute = false }; Process.Start(start); } catch { }
+        if (restored && started && exe != null && File.Exists(exe)) try { Process.Start(new ProcessStartInfo(exe, extra) { UseShellExecute = false }); } catch { }
       }
     }
   }
