@@ -136,26 +136,26 @@ namespace SquadLink {
     }
     [STAThread]
     static void Main(string[] args) {
-      string app = null, exe = null, backup = null, extra = "";
-      bool started = false, locked = false;
+      string app = null, exe = null, backup = null, arguments = "";
+      bool verified = false, locked = false;
       Mutex mutex = null;
       var changed = new List<string>();
       var original = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       try {
         if (args.Length != 1) throw new InvalidDataException("Не указан пакет обновления.");
-        string work = Path.GetFullPath(args[0]), parent = Path.GetDirectoryName(work);
+        string jobFile = Path.GetFullPath(args[0]), parent = Path.GetDirectoryName(jobFile);
         string trusted = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaTor", "Updates");
-        if (!Inside(parent, trusted) || parent != AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) || Path.GetFileName(work) != "job.json")
+        if (!Inside(parent, trusted) || parent != AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) || Path.GetFileName(jobFile) != "job.json")
           throw new InvalidDataException("Неверная папка обновления.");
-        var job = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(work));
+        var job = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(jobFile));
         var manifest = Updates.Verify(Convert.ToString(job["manifest"]));
         app = Path.GetFullPath(Convert.ToString(job["directory"]));
         exe = Path.GetFullPath(Convert.ToString(job["executable"]));
         if (Path.GetDirectoryName(exe) != app.TrimEnd(Path.DirectorySeparatorChar) || !File.Exists(Destination(app, "IxdaTor.exe"))
           || !(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "IxdaTor.exe", "SquadLink.exe" }).Contains(Path.GetFileName(exe))) throw new InvalidDataException("Неверная папка приложения.");
-        started = true;
-        extra = job.ContainsKey("arguments") ? Convert.ToString(job["arguments"]) : "";
-        if (extra != "" && !Regex.IsMatch(extra, @"^--profile=[a-zA-Z0-9_-]{1,32}$")) throw new InvalidDataException("Неверные параметры запуска.");
+        verified = true;
+        arguments = job.ContainsKey("arguments") ? Convert.ToString(job["arguments"]) : "";
+        if (arguments != "" && !Regex.IsMatch(arguments, @"^--profile=[a-zA-Z0-9_-]{1,32}$")) throw new InvalidDataException("Неверные параметры запуска.");
         string archive = Path.Combine(parent, "package.zip");
         Updates.VerifyArchive(archive, manifest);
         var stage = Path.Combine(parent, "ready"); Directory.CreateDirectory(stage);
@@ -185,7 +185,7 @@ namespace SquadLink {
         foreach (string n in entries) { string live = Destination(app, n); if (!File.Exists(live)) continue; string saved = Destination(backup, n); Directory.CreateDirectory(Path.GetDirectoryName(saved)); File.Copy(live, saved); original.Add(n); }
         foreach (string n in entries) { changed.Add(n); string target = Destination(app, n); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(Destination(stage, n), target, true); }
         mutex.ReleaseMutex(); locked = false; mutex.Dispose(); mutex = null;
-        Process.Start(new ProcessStartInfo(exe, extra) { WorkingDirectory = app, UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(exe, arguments) { WorkingDirectory = app, UseShellExecute = false });
       } catch (Exception ex) {
         bool restored = true;
         if (app != null && backup != null) foreach (string n in changed) try {
@@ -196,7 +196,7 @@ namespace SquadLink {
         if (locked) { mutex.ReleaseMutex(); locked = false; }
         if (mutex != null) { mutex.Dispose(); mutex = null; }
         MessageBox.Show("Не удалось установить обновление. " + (restored ? "Прежняя версия сохранена. " : "Резервные файлы: " + backup + ". ") + ex.Message, "Говорун!Мессенджер", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        if (restored && started && exe != null && File.Exists(exe)) try { Process.Start(new ProcessStartInfo(exe, extra) { UseShellExecute = false }); } catch { }
+        if (restored && verified && exe != null && File.Exists(exe)) try { Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false }); } catch { }
       }
     }
   }
